@@ -4,7 +4,6 @@ namespace LabServer {
 	using System.Collections;
 	using System.Web;
 	using System.Web.SessionState;
-	using LabEquipmentInterface;
 	using System.Runtime.Remoting.Channels;
 	using System.Runtime.Remoting.Channels.Http;
 	using iLabs.Architecture.ServiceBrokerAPI;

@@ -10,7 +10,6 @@ namespace LabServer {
 	using System.Configuration;
 	using System.Xml;
 	using System.IO;
-	using LabEquipmentInterface;
 	using iLabs.Architecture.ServiceBrokerAPI;
 
 	/// <summary>
@@ -264,7 +263,7 @@ namespace LabServer {
 				docFrag.InnerXml = 
 				"<Result><ExperimentID >" + expResult.experimentID.ToString() 
 				+ "</ExperimentID><StatusCode >" + expResult.rReport.statusCode 
-				+ "</StatusCode><ExperimentResult>" + expResult.rReport.experimentResults 
+				+ "</StatusCode><ExperimentResult>" + String.Join(" ", expResult.rReport.experimentResults)
 				+ "</ExperimentResult><XmlResultExtension >" + xmlResultExtension 
 				+ "</XmlResultExtension ><XmlBlobExtension >" + xmlBlobExtension 
 				+ "</XmlBlobExtension ><WarningMessages >" + warningMessages 
@@ -486,12 +485,12 @@ namespace LabServer {
 			
 				// if found result, convert it
 				if (currentResultInfoNode != null) {
-					string[] experimentresults = { currentResultInfoNode.ChildNodes.Item(6).InnerText };
+					string[] experimentresults = { currentResultInfoNode.ChildNodes.Item(2).InnerText };
 					int statusCode = Int32.Parse(currentResultInfoNode.ChildNodes.Item(1).InnerText);
-					string errorMessage = currentResultInfoNode.ChildNodes.Item(2).InnerText;
-					string warningMessages = currentResultInfoNode.ChildNodes.Item(4).InnerText;
-					string xmlBlobExtension = currentResultInfoNode.ChildNodes.Item(5).InnerText;
-					string xmlResultExtension = currentResultInfoNode.ChildNodes.Item(7).InnerText;
+					string errorMessage = currentResultInfoNode.ChildNodes.Item(6).InnerText;
+					string warningMessages = currentResultInfoNode.ChildNodes.Item(5).InnerText;
+					string xmlBlobExtension = currentResultInfoNode.ChildNodes.Item(4).InnerText;
+					string xmlResultExtension = currentResultInfoNode.ChildNodes.Item(3).InnerText;
 					return new ResultReport(statusCode, errorMessage, warningMessages, 
 						xmlBlobExtension, experimentresults, xmlResultExtension);
 				} else {

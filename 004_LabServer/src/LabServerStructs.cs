@@ -72,4 +72,85 @@ namespace LabServer{
         public int experimentID;
         public ResultReport rReport;
     }
+
+    /*
+     * Validation Report - Whether the experiment specification is accepted, its errors, an explanation and the setup time estimate.
+     */
+    public struct ValidationReport
+    {
+        public bool accepted;
+        public String[] validationErrors;
+        public String validationExplanation;
+        public double setupTimeEstimate;
+
+        public ValidationReport(bool accepted, String[] validationErrors, String validationExplanation, double setupTimeEstimate)
+        {
+            this.accepted = accepted;
+            this.validationErrors = validationErrors;
+            this.validationExplanation = validationExplanation;
+            this.setupTimeEstimate = setupTimeEstimate;
+        }
+    }
+
+    /*
+     * Submission Report - The validation report, the experiment ID, the setup time estimate and the wait estimate of a submission.
+     */
+    public struct SubmissionReport
+    {
+        public ValidationReport validationReport;
+        public int experimentID;
+        public double setupTimeEstimate;
+        public WaitEstimate queueLengthEstimate;
+
+        public SubmissionReport(ValidationReport validationReport, int experimentID, double setupTimeEstimate, WaitEstimate queueLengthEstimate)
+        {
+            this.validationReport = validationReport;
+            this.experimentID = experimentID;
+            this.setupTimeEstimate = setupTimeEstimate;
+            this.queueLengthEstimate = queueLengthEstimate;
+        }
+    }
+
+    /*
+     * Experiment Status - The status code of an experiment (1 waiting, 2 running, 3 completed, 4 failed, 6 unknown), its wait estimate and progress.
+     */
+    public struct ExperimentStatus
+    {
+        public int statusCode;
+        public WaitEstimate remainingTimeEstimate;
+        public double progress;
+        public double percentComplete;
+
+        public ExperimentStatus(int statusCode, WaitEstimate remainingTimeEstimate, double progress, double percentComplete)
+        {
+            this.statusCode = statusCode;
+            this.remainingTimeEstimate = remainingTimeEstimate;
+            this.progress = progress;
+            this.percentComplete = percentComplete;
+        }
+    }
+
+    /*
+     * Result Report - The status code, messages, extensions and results of an experiment.
+     */
+    [Serializable]
+    public struct ResultReport
+    {
+        public int statusCode;
+        public String errorMessage;
+        public String warningMessages;
+        public String xmlBlobExtension;
+        public String[] experimentResults;
+        public String xmlResultExtension;
+
+        public ResultReport(int statusCode, String errorMessage, String warningMessages, String xmlBlobExtension, String[] experimentResults, String xmlResultExtension)
+        {
+            this.statusCode = statusCode;
+            this.errorMessage = errorMessage;
+            this.warningMessages = warningMessages;
+            this.xmlBlobExtension = xmlBlobExtension;
+            this.experimentResults = experimentResults;
+            this.xmlResultExtension = xmlResultExtension;
+        }
+    }
 } 

@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="LabServerWebService.asmx.cs" Class="LabServer.LabServerWebService" %>

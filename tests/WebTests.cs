@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using Xunit;
+
+namespace LabServer.Tests
+{
+	/// <summary>
+	/// The whole lab server, started and stopped by the README's commands.
+	/// </summary>
+	public class WebServer : IDisposable
+	{
+		public WebServer()
+		{
+			ServicePointManager.DefaultConnectionLimit = 100;
+			System.Threading.ThreadPool.SetMinThreads(50, 50);
+			Assert.Equal(0, HostTests.Run(HostTests.Root + "/labserver", "start"));
+			HostTests.Until(() => { try { return WebTests.Field(WebTests.Call("GetLabStatus"), "online") == "true"; } catch (WebException) { return false; } }, "the web lab server");
+		}
+
+		public void Dispose()
+		{
+			HostTests.Run(HostTests.Root + "/labserver", "stop");
+		}
+	}
+
+	public class WebTests : IClassFixture<WebServer>
+	{
+		static int nextID = new Random().Next(1000000, 2000000000);
+
+		public static XmlDocument Call(string method, params string[] nameValues)
+		{
+			NameValueCollection form = new NameValueCollection();
+			for (int i = 0; i < nameValues.Length; i += 2)
+				form.Add(nameValues[i], nameValues[i + 1]);
+			XmlDocument answer = new XmlDocument();
+			answer.LoadXml(Encoding.UTF8.GetString(new WebClient().UploadValues(
+				"http://127.0.0.1:8080/LabServerWebService.asmx/" + method, form)));
+			return answer;
+		}
+
+		public static string Field(XmlDocument answer, string name)
+		{
+			return answer.GetElementsByTagName(name, "http://experimentserver.example")[0].InnerText;
+		}
+
+		static XmlDocument Submit(int id, string specification, string userGroup = "GradStudent")
+		{
+			return Call("Submit", "experimentID", id.ToString(), "experimentSpecification", specification, "userGroup", userGroup, "priorityHint", "0");
+		}
+
+		static int Status(int id)
+		{
+			return int.Parse(Field(Call("GetExperimentStatus", "experimentID", id.ToString()), "statusCode"));
+		}
+
+		static int QueueLength()
+		{
+			return int.Parse(Field(Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "effectiveQueueLength"));
+		}
+
+		static void AwaitDone(int id, int status)
+		{
+			HostTests.Until(() => QueueLength() == 0 && Status(id) == status, "experiment " + id + " done");
+		}
+
+		/// <summary>
+		/// Submits a burst of experiments at once, so that the last ones wait; returns their IDs in order.
+		/// </summary>
+		static int[] Burst(out Task submitted)
+		{
+			int[] ids = Enumerable.Range(0, 30).Select(i => nextID++).ToArray();
+			submitted = Task.WhenAll(ids.Select(id => Task.Run(() => Submit(id, "24-hour"))));
+			return ids;
+		}
+
+		static int Waiting(int[] ids)
+		{
+			int found = 0;
+			HostTests.Until(() => (found = ids.Reverse().FirstOrDefault(id => Status(id) == 1)) != 0, "a waiting experiment");
+			return found;
+		}
+
+		[Fact]
+		public void GetLabStatusIsOnlineAndOfflineWithoutTheEquipment()
+		{
+			Assert.Equal("true", Field(Call("GetLabStatus"), "online"));
+			HostTests.StopService();
+			try
+			{
+				XmlDocument offline = Call("GetLabStatus");
+				Assert.Equal("false", Field(offline, "online"));
+				Assert.Equal("LabEquipmentInterface is unreachable", Field(offline, "labStatusMessage"));
+			}
+			finally
+			{
+				HostTests.StartService();
+			}
+			HostTests.Until(() => Field(Call("GetLabStatus"), "online") == "true", "the equipment back");
+		}
+
+		[Fact]
+		public void GetEffectiveQueueLengthCountsWaitingExperiments()
+		{
+			Task submitted;
+			int[] ids = Burst(out submitted);
+			XmlDocument estimate = null;
+			HostTests.Until(() => Field(estimate = Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "effectiveQueueLength") != "0", "a queue");
+			Assert.Equal(12.0 * int.Parse(Field(estimate, "effectiveQueueLength")), double.Parse(Field(estimate, "estWait")));
+			submitted.Wait();
+			AwaitDone(ids.Last(), 3);
+			Assert.Equal("0", Field(Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "estWait"));
+		}
+
+		[Fact]
+		public void GetLabConfigurationHoldsTheTimeServer()
+		{
+			XmlDocument configuration = new XmlDocument();
+			configuration.LoadXml(Field(Call("GetLabConfiguration", "userGroup", "GradStudent"), "string"));
+			Assert.Equal(Environment.MachineName, configuration.SelectSingleNode("/root/timeServer").InnerText);
+		}
+
+		[Fact]
+		public void GetLabInfoIsTheSetting()
+		{
+			XmlDocument settings = new XmlDocument();
+			settings.Load(HostTests.Root + "/001_LabServer/src/Web.config");
+			Assert.Equal(settings.SelectSingleNode("//add[@key='LabInfoURL']/@value").Value, Field(Call("GetLabInfo"), "string"));
+		}
+
+		[Fact]
+		public void ValidateRefusesUnderGradStudents()
+		{
+			XmlDocument refused = Call("Validate", "experimentSpecification", "12-hour", "userGroup", "UnderGradStudent");
+			Assert.Equal("false", Field(refused, "accepted"));
+			Assert.StartsWith("User can only specify 12-hour format", Field(refused, "validationExplanation"));
+			Assert.Equal("true", Field(Call("Validate", "experimentSpecification", "12-hour", "userGroup", "GradStudent"), "accepted"));
+			int id = nextID++;
+			Assert.Equal("false", Field(Submit(id, "12-hour", "UnderGradStudent"), "accepted"));
+			Assert.Equal(6, Status(id));
+		}
+
+		[Fact]
+		public void SubmittedExperimentsWaitThenComplete()
+		{
+			Task submitted;
+			int[] ids = Burst(out submitted);
+			int waiting = Waiting(ids);
+			Assert.Equal("1", Field(Call("RetrieveResult", "experimentID", waiting.ToString()), "statusCode"));
+			submitted.Wait();
+			AwaitDone(waiting, 3);
+			Assert.Equal(6, Status(nextID++));
+		}
+
+		[Fact]
+		public void CancelRemovesAWaitingExperiment()
+		{
+			Task submitted;
+			int[] ids = Burst(out submitted);
+			submitted.Wait();
+			int waiting = Waiting(ids);
+			Assert.Equal("true", Field(Call("Cancel", "experimentID", waiting.ToString()), "boolean"));
+			Assert.Equal("false", Field(Call("Cancel", "experimentID", (nextID++).ToString()), "boolean"));
+			AwaitDone(ids.First(id => id != waiting), 3);
+			Assert.Equal(6, Status(waiting));
+		}
+
+		[Fact]
+		public void RetrieveResultGivesBackWhatTheEquipmentProduced()
+		{
+			int done = nextID++, failed = nextID++;
+			Submit(done, "24-hour");
+			Submit(failed, "13-hour");
+			AwaitDone(failed, 4);
+			XmlDocument result = Call("RetrieveResult", "experimentID", done.ToString());
+			Assert.Equal("3", Field(result, "statusCode"));
+			Assert.Equal("", Field(result, "errorMessage"));
+			DateTime time = DateTime.ParseExact(Field(result, "experimentResults"), "HH:mm:ss", null);
+			Assert.InRange((DateTime.Now - time).TotalSeconds, -5, 60);
+			result = Call("RetrieveResult", "experimentID", failed.ToString());
+			Assert.Equal("4", Field(result, "statusCode"));
+			Assert.Contains("13-hour", Field(result, "errorMessage"));
+			result = Call("RetrieveResult", "experimentID", (nextID++).ToString());
+			Assert.Equal("6", Field(result, "statusCode"));
+			Assert.Equal("Results could not be found", Field(result, "errorMessage"));
+		}
+	}
+}
