@@ -19,7 +19,15 @@ namespace LabServer.Tests
 			ServicePointManager.DefaultConnectionLimit = 100;
 			System.Threading.ThreadPool.SetMinThreads(50, 50);
 			Assert.Equal(0, HostTests.Run(HostTests.Root + "/labserver", "start"));
-			HostTests.Until(() => { try { return WebTests.Field(WebTests.Call("GetLabStatus"), "online") == "true"; } catch (WebException) { return false; } }, "the web lab server");
+			try
+			{
+				HostTests.Until(() => { try { return WebTests.Field(WebTests.Call("GetLabStatus"), "online") == "true"; } catch (WebException) { return false; } }, "the web lab server");
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
 		}
 
 		public void Dispose()
