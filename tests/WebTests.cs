@@ -14,6 +14,10 @@ namespace LabServer.Tests
 	/// </summary>
 	public class WebServer : IDisposable
 	{
+		// the tests' results are not kept
+		static readonly string results = HostTests.Root + "/001_LabServer/src/App_Data/ExpResult.xml";
+		readonly string saved = System.IO.File.ReadAllText(results);
+
 		public WebServer()
 		{
 			ServicePointManager.DefaultConnectionLimit = 100;
@@ -33,6 +37,7 @@ namespace LabServer.Tests
 		public void Dispose()
 		{
 			HostTests.Run(HostTests.Root + "/labserver", "stop");
+			System.IO.File.WriteAllText(results, saved);
 		}
 	}
 
