@@ -20,6 +20,7 @@ namespace LabServer.Tests
 
 		public WebServer()
 		{
+			// room for a burst of concurrent submissions
 			ServicePointManager.DefaultConnectionLimit = 100;
 			System.Threading.ThreadPool.SetMinThreads(50, 50);
 			Assert.Equal(0, HostTests.Run(HostTests.Root + "/labserver", "start"));
