@@ -85,14 +85,13 @@ namespace LabServer.Tests
 			Until(() => !PortOpen(), "port 8085 freed");
 		}
 
-		static DateTime Read(LabEquipmentInterface equipment, string specification, string format)
+		static void Read(LabEquipmentInterface equipment, string specification, string format)
 		{
 			ExpResult result = equipment.LabRun(new Experiment(7, specification));
 			Assert.Equal(7, result.experimentID);
 			Assert.Equal(3, result.rReport.statusCode);
 			DateTime time = DateTime.ParseExact(result.rReport.experimentResults[0], format, CultureInfo.InvariantCulture);
 			Assert.InRange((DateTime.Now - time).TotalSeconds, -5, 5);
-			return time;
 		}
 
 		static void AssertEquipmentAnswers()

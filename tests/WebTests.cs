@@ -72,9 +72,14 @@ namespace LabServer.Tests
 			return int.Parse(Field(Call("GetExperimentStatus", "experimentID", id.ToString()), "statusCode"));
 		}
 
+		static XmlDocument Estimate()
+		{
+			return Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0");
+		}
+
 		static int QueueLength()
 		{
-			return int.Parse(Field(Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "effectiveQueueLength"));
+			return int.Parse(Field(Estimate(), "effectiveQueueLength"));
 		}
 
 		static void AwaitDone(int id, int status)
@@ -123,11 +128,11 @@ namespace LabServer.Tests
 			Task submitted;
 			int[] ids = Burst(out submitted);
 			XmlDocument estimate = null;
-			HostTests.Until(() => Field(estimate = Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "effectiveQueueLength") != "0", "a queue");
+			HostTests.Until(() => Field(estimate = Estimate(), "effectiveQueueLength") != "0", "a queue");
 			Assert.Equal(12.0 * int.Parse(Field(estimate, "effectiveQueueLength")), double.Parse(Field(estimate, "estWait")));
 			submitted.Wait();
 			AwaitDone(ids.Last(), 3);
-			Assert.Equal("0", Field(Call("GetEffectiveQueueLength", "userGroup", "GradStudent", "priorityHint", "0"), "estWait"));
+			Assert.Equal("0", Field(Estimate(), "estWait"));
 		}
 
 		[Fact]
