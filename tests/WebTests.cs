@@ -105,9 +105,12 @@ namespace LabServer.Tests
 		}
 
 		[Fact]
-		public void GetLabStatusIsOnlineAndOfflineWithoutTheEquipment()
+		public void GetLabStatusIsOnlineAndOfflineWithoutTheEquipmentAndQueuedExperimentsFail()
 		{
 			Assert.Equal("true", Field(Call("GetLabStatus"), "online"));
+			Task submitted;
+			int[] ids = Burst(out submitted);
+			submitted.Wait();
 			HostTests.StopService();
 			try
 			{
@@ -120,6 +123,8 @@ namespace LabServer.Tests
 				HostTests.StartService();
 			}
 			HostTests.Until(() => Field(Call("GetLabStatus"), "online") == "true", "the equipment back");
+			HostTests.Until(() => QueueLength() == 0, "the queue run");
+			Assert.All(ids, id => Assert.Contains(Status(id), new[] { 3, 4 }));
 		}
 
 		[Fact]
@@ -152,23 +157,29 @@ namespace LabServer.Tests
 		}
 
 		[Fact]
-		public void ValidateRefusesUnderGradStudents()
+		public void ValidateRefusesUnderGradStudentsAllButTheTwelveHourFormat()
 		{
-			XmlDocument refused = Call("Validate", "experimentSpecification", "12-hour", "userGroup", "UnderGradStudent");
+			XmlDocument refused = Call("Validate", "experimentSpecification", "24-hour", "userGroup", "UnderGradStudent");
 			Assert.Equal("false", Field(refused, "accepted"));
 			Assert.StartsWith("User can only specify 12-hour format", Field(refused, "validationExplanation"));
-			Assert.Equal("true", Field(Call("Validate", "experimentSpecification", "12-hour", "userGroup", "GradStudent"), "accepted"));
+			Assert.Equal("true", Field(Call("Validate", "experimentSpecification", "12-hour", "userGroup", "UnderGradStudent"), "accepted"));
+			Assert.Equal("true", Field(Call("Validate", "experimentSpecification", "24-hour", "userGroup", "GradStudent"), "accepted"));
 			int id = nextID++;
-			Assert.Equal("false", Field(Submit(id, "12-hour", "UnderGradStudent"), "accepted"));
+			Assert.Equal("false", Field(Submit(id, "24-hour", "UnderGradStudent"), "accepted"));
 			Assert.Equal(6, Status(id));
 		}
 
 		[Fact]
 		public void SubmittedExperimentsWaitThenComplete()
 		{
+			int done = nextID++;
+			Submit(done, "24-hour");
+			AwaitDone(done, 3);
 			Task submitted;
 			int[] ids = Burst(out submitted);
 			int waiting = Waiting(ids);
+			// completed while others run
+			Assert.Equal(3, Status(done));
 			Assert.Equal("1", Field(Call("RetrieveResult", "experimentID", waiting.ToString()), "statusCode"));
 			submitted.Wait();
 			AwaitDone(waiting, 3);

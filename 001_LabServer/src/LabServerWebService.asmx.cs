@@ -10,6 +10,7 @@ namespace LabServer {
 	using System.Configuration;
 	using System.Xml;
 	using System.IO;
+	using System.Security;
 	using iLabs.Architecture.ServiceBrokerAPI;
 
 	/// <summary>
@@ -161,7 +162,7 @@ namespace LabServer {
 			char[] delim = {' '};
 			string[] tokens = labConfiguration.Split(delim, 2);
 			string onlyGradUsers = tokens[0];
-			string timeSpec = tokens[1];
+			string timeSpec = experimentSpecification;
 
 			// if user is not graduate student
 			if ((userGroup == "UnderGradStudent") && 
@@ -195,8 +196,15 @@ namespace LabServer {
 			LabEquipmentInterface equipmentInterface = (LabEquipmentInterface) Application.Get("LabEquipmentInterfaceProxy");
 			Experiment currentExp = ((RunningExperiment) Application.Get("RunningExp")).exp;
 
-			// execute experiment
-			ExpResult result = equipmentInterface.LabRun(currentExp);
+			// execute experiment; if the equipment can't run it, the experiment failed
+			ExpResult result;
+			try {
+				result = equipmentInterface.LabRun(currentExp);
+			} catch (Exception e) {
+				result = new ExpResult();
+				result.experimentID = currentExp.experimentID;
+				result.rReport = new ResultReport(4, e.Message, null, null, new string[0], null);
+			}
 			
 			// Need lock on the save operation, only one save operation at a time.
 			lock(Application.Get("ExpResult")) {
@@ -224,7 +232,11 @@ namespace LabServer {
 			ServiceBrokerService oESB = new ServiceBrokerService();
 			oESB.Url = serviceBrokerURL;
 			
-			oESB.Notify(currentExp.experimentID);
+			try {
+				oESB.Notify(currentExp.experimentID);
+			} catch {
+				// the broker is unreachable: the result stays saved for it to retrieve
+			}
 		}
 
 		/// <summary>
@@ -235,12 +247,14 @@ namespace LabServer {
 			lock(Application.Get("ExpResult")) {
 				// Load oldResultDoc
 				XmlDocument oldResultDoc = new XmlDocument();
+				XmlTextReader reader = null;
 				try {
-					XmlTextReader reader = new XmlTextReader(this.expResultFile);
+					reader = new XmlTextReader(this.expResultFile);
 					reader.XmlResolver = null;
 					oldResultDoc.Load(reader);
 					reader.Close();
 				} catch {
+					if (reader != null) reader.Close();
 					oldResultDoc.LoadXml("<root/>");
 				}
 				
@@ -252,18 +266,18 @@ namespace LabServer {
 				string errorMessage = null;
 				
 				if (expResult.rReport.errorMessage != null) 
-					errorMessage = expResult.rReport.errorMessage;
+					errorMessage = SecurityElement.Escape(expResult.rReport.errorMessage);
 				if (expResult.rReport.warningMessages != null)
-					warningMessages = expResult.rReport.warningMessages.ToString();
+					warningMessages = SecurityElement.Escape(expResult.rReport.warningMessages.ToString());
 				if (expResult.rReport.xmlBlobExtension != null)
-					xmlBlobExtension = expResult.rReport.xmlBlobExtension;
+					xmlBlobExtension = SecurityElement.Escape(expResult.rReport.xmlBlobExtension);
 				if (expResult.rReport.xmlResultExtension != null)
-					xmlResultExtension = expResult.rReport.xmlResultExtension;
+					xmlResultExtension = SecurityElement.Escape(expResult.rReport.xmlResultExtension);
 					
 				docFrag.InnerXml = 
 				"<Result><ExperimentID >" + expResult.experimentID.ToString() 
 				+ "</ExperimentID><StatusCode >" + expResult.rReport.statusCode 
-				+ "</StatusCode><ExperimentResult>" + String.Join(" ", expResult.rReport.experimentResults)
+				+ "</StatusCode><ExperimentResult>" + SecurityElement.Escape(String.Join(" ", expResult.rReport.experimentResults))
 				+ "</ExperimentResult><XmlResultExtension >" + xmlResultExtension 
 				+ "</XmlResultExtension ><XmlBlobExtension >" + xmlBlobExtension 
 				+ "</XmlBlobExtension ><WarningMessages >" + warningMessages 
@@ -391,22 +405,27 @@ namespace LabServer {
 				progress = 12.0;
 			} else {
 				// the running experiment
-				if (((RunningExperiment) Application.Get("RunningExp")).exp != null) {
+				Experiment runningExp = ((RunningExperiment) Application.Get("RunningExp")).exp;
 
-					// if the experiment is running
-					if (((RunningExperiment) Application.Get("RunningExp")).exp.experimentID == experimentID)
-						// the status is 'running'
-						statusCode = 2;
+				// if the experiment is running
+				if (runningExp != null && runningExp.experimentID == experimentID) {
+					// the status is 'running'
+					statusCode = 2;
 				} else {
-					// the experiment has been done
+					// the experiment has been done, or is not known
 					
 					// Need lock on the reading operation, only one read operation at a time.
 					// Same as below.
 					lock(Application.Get("ExpResult")) {
-						XmlTextReader expResultTextReader = new XmlTextReader(this.expResultFile);
+						XmlTextReader expResultTextReader = File.Exists(this.expResultFile) ?
+							new XmlTextReader(this.expResultFile) : new XmlTextReader(new StringReader("<root/>"));
 						expResultTextReader.XmlResolver = null;
 						XmlDocument expResultDoc = new XmlDocument();
-						expResultDoc.Load(expResultTextReader);
+						try {
+							expResultDoc.Load(expResultTextReader);
+						} finally {
+							expResultTextReader.Close();
+						}
 
 						// find the experiment result
 						IEnumerator expResultNodesEnum = expResultDoc.DocumentElement.ChildNodes.GetEnumerator();
@@ -465,10 +484,15 @@ namespace LabServer {
 			// Lock the operation of reading ExpResult.xml file.
 			lock(Application.Get("ExpResult")) {
 				// get expResultHashtable from Application
-				XmlTextReader expResultTextReader = new XmlTextReader(this.expResultFile);
+				XmlTextReader expResultTextReader = File.Exists(this.expResultFile) ?
+					new XmlTextReader(this.expResultFile) : new XmlTextReader(new StringReader("<root/>"));
 				expResultTextReader.XmlResolver = null;
 				XmlDocument expResultDoc = new XmlDocument();
-				expResultDoc.Load(expResultTextReader);
+				try {
+					expResultDoc.Load(expResultTextReader);
+				} finally {
+					expResultTextReader.Close();
+				}
 				
 				// loop thru each result report
 				IEnumerator expResultNodesEnum = expResultDoc.DocumentElement.ChildNodes.GetEnumerator();
@@ -524,8 +548,10 @@ namespace LabServer {
 
 				// removal succeed
 				if (exp != null) {
-					// rewind application state to be the queue of new list  
-					Application.Set("JobQueue", newjobQueue);
+					// rewind the job queue to the new list, in place: Submit and Execution hold and lock this queue
+					jobQueue.Clear();
+					foreach (Experiment experiment in newjobQueue)
+						jobQueue.Enqueue(experiment);
 					return true;
 				} else 
 					// removal failed as experiment not found in the queue

@@ -18,7 +18,7 @@ namespace TimeOfDayService
 
 			// set up properties of each
 			serviceInstaller.DisplayName = "Time Of Day Service";
-			serviceInstaller.ServiceName = "Time Of Day Service"; // This must match name in SC.EXE
+			serviceInstaller.ServiceName = "TimeOfDay"; // This must match name in SC.EXE and TimeOfDay.ServiceName
 			serviceInstaller.StartType = ServiceStartMode.Automatic;
 
 			serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
