@@ -178,9 +178,9 @@ namespace LabServer.Tests
 			Task submitted;
 			int[] ids = Burst(out submitted);
 			int waiting = Waiting(ids);
+			Assert.Equal("1", Field(Call("RetrieveResult", "experimentID", waiting.ToString()), "statusCode"));
 			// completed while others run
 			Assert.Equal(3, Status(done));
-			Assert.Equal("1", Field(Call("RetrieveResult", "experimentID", waiting.ToString()), "statusCode"));
 			submitted.Wait();
 			AwaitDone(waiting, 3);
 			Assert.Equal(6, Status(nextID++));
