@@ -177,8 +177,8 @@ namespace LabServer.Tests
 			AwaitDone(done, 3);
 			Task submitted;
 			int[] ids = Burst(out submitted);
-			int waiting = Waiting(ids);
-			Assert.Equal("1", Field(Call("RetrieveResult", "experimentID", waiting.ToString()), "statusCode"));
+			int waiting = 0;
+			HostTests.Until(() => (waiting = ids.Reverse().FirstOrDefault(id => Field(Call("RetrieveResult", "experimentID", id.ToString()), "statusCode") == "1")) != 0, "a waiting experiment's result");
 			// completed while others run
 			Assert.Equal(3, Status(done));
 			submitted.Wait();
