@@ -67,9 +67,9 @@ namespace LabServer.Tests
 			return Call("Submit", "experimentID", id.ToString(), "experimentSpecification", specification, "userGroup", userGroup, "priorityHint", "0");
 		}
 
-		static int Status(int id)
+		static int Status(int id, string method = "GetExperimentStatus")
 		{
-			return int.Parse(Field(Call("GetExperimentStatus", "experimentID", id.ToString()), "statusCode"));
+			return int.Parse(Field(Call(method, "experimentID", id.ToString()), "statusCode"));
 		}
 
 		static XmlDocument Estimate()
@@ -97,10 +97,10 @@ namespace LabServer.Tests
 			return ids;
 		}
 
-		static int Waiting(int[] ids)
+		static int Waiting(int[] ids, string method = "GetExperimentStatus")
 		{
 			int found = 0;
-			HostTests.Until(() => (found = ids.Reverse().FirstOrDefault(id => Status(id) == 1)) != 0, "a waiting experiment");
+			HostTests.Until(() => (found = ids.Reverse().FirstOrDefault(id => Status(id, method) == 1)) != 0, "a waiting experiment");
 			return found;
 		}
 
@@ -177,8 +177,7 @@ namespace LabServer.Tests
 			AwaitDone(done, 3);
 			Task submitted;
 			int[] ids = Burst(out submitted);
-			int waiting = 0;
-			HostTests.Until(() => (waiting = ids.Reverse().FirstOrDefault(id => Field(Call("RetrieveResult", "experimentID", id.ToString()), "statusCode") == "1")) != 0, "a waiting experiment's result");
+			int waiting = Waiting(ids, "RetrieveResult");
 			// completed while others run
 			Assert.Equal(3, Status(done));
 			submitted.Wait();

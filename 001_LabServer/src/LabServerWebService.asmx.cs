@@ -437,7 +437,6 @@ namespace LabServer {
 								break;
 							}
 						}
-						expResultTextReader.Close();
 
 						// Found experiment, convert
 						if (currentResultInfoNode != null)
@@ -505,7 +504,6 @@ namespace LabServer {
 						break;
 					}
 				}
-				expResultTextReader.Close();
 			
 				// if found result, convert it
 				if (currentResultInfoNode != null) {
