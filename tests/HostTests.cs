@@ -17,7 +17,7 @@ namespace LabServer.Tests
 	public class HostTests
 	{
 		public static readonly string Root = FindRoot();
-		public static readonly string ServiceExe = "002_TimeOfDayService/bin/Debug/net48/TimeOfDayService.exe";
+		public static readonly string ServiceExe = "TimeOfDayService/bin/Debug/net48/TimeOfDayService.exe";
 		public static readonly string ServiceLock = Path.Combine(Root, ".run/TimeOfDay.lock");
 
 		static HostTests()
@@ -109,7 +109,7 @@ namespace LabServer.Tests
 		[Fact]
 		public void ServerMonitorServesTheEquipmentUntilEnter()
 		{
-			Process monitor = Start("mono", "003_LabServer/bin/Debug/net48/ServerMonitor.exe", true);
+			Process monitor = Start("mono", "ServerMonitor/bin/Debug/net48/ServerMonitor.exe", true);
 			try
 			{
 				AssertEquipmentAnswers();

@@ -15,7 +15,7 @@ namespace LabServer.Tests
 	public class WebServer : IDisposable
 	{
 		// the tests' results are not kept
-		static readonly string results = HostTests.Root + "/001_LabServer/src/App_Data/ExpResult.xml";
+		static readonly string results = HostTests.Root + "/LabServerWebService/src/App_Data/ExpResult.xml";
 		readonly string saved = System.IO.File.ReadAllText(results);
 
 		public WebServer()
@@ -152,7 +152,7 @@ namespace LabServer.Tests
 		public void GetLabInfoIsTheSetting()
 		{
 			XmlDocument settings = new XmlDocument();
-			settings.Load(HostTests.Root + "/001_LabServer/src/Web.config");
+			settings.Load(HostTests.Root + "/LabServerWebService/src/Web.config");
 			Assert.Equal(settings.SelectSingleNode("//add[@key='LabInfoURL']/@value").Value, Field(Call("GetLabInfo"), "string"));
 		}
 
