@@ -85,7 +85,7 @@ namespace LabServer {
 			bool onLine;
 			string labStatusMessage;
 			try {
-				bool ping = labEquipmentInterface.Ping();
+				labEquipmentInterface.Ping();
 				onLine = labEquipmentInterface.OnLine;
 				labStatusMessage = labEquipmentInterface.LabStatusMessage;
 			} catch {
@@ -162,15 +162,14 @@ namespace LabServer {
 			char[] delim = {' '};
 			string[] tokens = labConfiguration.Split(delim, 2);
 			string onlyGradUsers = tokens[0];
-			string timeSpec = experimentSpecification;
 
 			// if user is not graduate student
 			if ((userGroup == "UnderGradStudent") && 
-				(timeSpec != "12-hour" || onlyGradUsers == "OnlyGradUsers")) {
+				(experimentSpecification != "12-hour" || onlyGradUsers == "OnlyGradUsers")) {
 
 				accepted = false;
 				
-				if (timeSpec != "12-hour")
+				if (experimentSpecification != "12-hour")
 					validationExplanation = "User can only specify 12-hour format\n"; 
 				if (onlyGradUsers == "OnlyGradUsers")
 					validationExplanation = validationExplanation + 
@@ -268,7 +267,7 @@ namespace LabServer {
 				if (expResult.rReport.errorMessage != null) 
 					errorMessage = SecurityElement.Escape(expResult.rReport.errorMessage);
 				if (expResult.rReport.warningMessages != null)
-					warningMessages = SecurityElement.Escape(expResult.rReport.warningMessages.ToString());
+					warningMessages = SecurityElement.Escape(expResult.rReport.warningMessages);
 				if (expResult.rReport.xmlBlobExtension != null)
 					xmlBlobExtension = SecurityElement.Escape(expResult.rReport.xmlBlobExtension);
 				if (expResult.rReport.xmlResultExtension != null)
